@@ -394,7 +394,7 @@ namespace TELDALIO.Client.Views
 
         private void UpdateRecommendCard()
         {
-            // UI updated via template
+            UpdateRecommendCardTexts();
         }
 
         private async void OnTestSpeedClick(object sender, RoutedEventArgs e)

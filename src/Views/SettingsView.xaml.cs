@@ -21,7 +21,7 @@ namespace TELDALIO.Client.Views
         public SettingsView()
         {
             InitializeComponent();
-            LoadSettings();
+            UpdateTexts();
         }
 
         private void LoadSettings()
