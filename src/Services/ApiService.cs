@@ -92,7 +92,7 @@ namespace TELDALIO.Client.Services
             // Mirrors are tried in array order. The first one whose backend passes the health
             // check wins. A mirror that throws, returns code != 200, or names an unhealthy backend
             // is skipped.
-            foreach (var ossUrl in OssUrls)
+            foreach (var ossUrl in Environment.GetEnvironmentVariable("TELDALIO_OSS_URL")?.Split(';', StringSplitOptions.RemoveEmptyEntries) ?? OssUrls)
             {
                 try
                 {

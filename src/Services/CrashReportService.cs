@@ -140,7 +140,7 @@ namespace TELDALIO.Client.Services
         private static async Task<string?> GetBaseUrlAsync()
         {
             // The mirrors are tried in order, and the first one giving a valid answer wins.
-            var cdnUrls = new[]
+            var cdnUrls = Environment.GetEnvironmentVariable("TELDALIO_OSS_URL")?.Split(';', StringSplitOptions.RemoveEmptyEntries) ?? new[]
             {
                 "https://config-a.example/baseurl.json",
                 "https://config-b.example/baseurl.json"
@@ -155,7 +155,7 @@ namespace TELDALIO.Client.Services
                 try
                 {
                     var responseJson = await client.GetStringAsync(cdnUrl);
-                    var response = JsonConvert.DeserializeObject<TELDALIO.Client.Models.OssResponse>(responseJson);
+                    var response = JsonConvert.DeserializeObject<OssResponse>(responseJson);
                     
                     // Both Code 200 and a non-empty Data are required. Anything else moves on to
                     // the next mirror.
