@@ -1,3 +1,4 @@
+using System;
 using System.Threading.Tasks;
 using TELDALIO.Client.Services;
 using TELDALIO.Stubs;
@@ -16,24 +17,13 @@ namespace TELDALIO.Client.Tests
   ""route"": { ""final"": ""proxy"", ""padding"": """ + "PADDING" + @""" }
 }";
 
-        [Fact]
-        public async Task ConnectStatusDisconnect()
+        private static async Task WithService(Func<VpnClient, Task> calls)
         {
             var service = new VpnServiceStub();
             service.Start();
             try
             {
-                var client = new VpnClient();
-                // A config of several kilobytes, as the client's own, arrives in pieces.
-                var connect = await client.ConnectAsync(Config.Replace("PADDING", new string('x', 8000)));
-                Assert.True(connect.Success, connect.Message);
-                Assert.True(connect.IsConnected);
-                Assert.True((await client.GetStatusAsync()).IsConnected);
-
-                Assert.True((await client.DisconnectAsync()).Success);
-                var status = await client.GetStatusAsync();
-                Assert.True(status.Success);
-                Assert.False(status.IsConnected);
+                await calls(new VpnClient());
             }
             finally
             {
@@ -42,25 +32,30 @@ namespace TELDALIO.Client.Tests
         }
 
         [Fact]
-        public async Task ConfigWithoutProxyServerFailsValidation()
+        public Task ConnectStatusDisconnect() => WithService(async client =>
         {
-            var service = new VpnServiceStub();
-            service.Start();
-            try
-            {
-                var client = new VpnClient();
-                var result = await client.ConnectAsync(Config.Replace("\"server\": \"127.0.0.1\", ", ""));
-                Assert.False(result.Success);
-                Assert.StartsWith("配置验证失败", result.Message);
+            // A config of several kilobytes, as the client's own, arrives in pieces.
+            var connect = await client.ConnectAsync(Config.Replace("PADDING", new string('x', 8000)));
+            Assert.True(connect.Success, connect.Message);
+            Assert.True(connect.IsConnected);
+            Assert.True((await client.GetStatusAsync()).IsConnected);
 
-                Assert.False((await client.ConnectAsync("{ not json")).Success);
-                Assert.False((await client.GetStatusAsync()).IsConnected);
-            }
-            finally
-            {
-                service.Stop();
-            }
-        }
+            Assert.True((await client.DisconnectAsync()).Success);
+            var status = await client.GetStatusAsync();
+            Assert.True(status.Success);
+            Assert.False(status.IsConnected);
+        });
+
+        [Fact]
+        public Task ConfigWithoutProxyServerFailsValidation() => WithService(async client =>
+        {
+            var result = await client.ConnectAsync(Config.Replace("\"server\": \"127.0.0.1\", ", ""));
+            Assert.False(result.Success);
+            Assert.StartsWith("配置验证失败", result.Message);
+
+            Assert.False((await client.ConnectAsync("{ not json")).Success);
+            Assert.False((await client.GetStatusAsync()).IsConnected);
+        });
 
         [Fact]
         public async Task NoServiceListeningTimesOut()
