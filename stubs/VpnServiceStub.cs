@@ -50,10 +50,26 @@ namespace TELDALIO.Stubs
             {
                 try
                 {
-                    // Loading stops at the end of the first JSON object, however many reads it
-                    // takes to arrive.
-                    var reader = new StreamReader(pipe, Encoding.UTF8, false, 4096, leaveOpen: true);
-                    var command = JObject.Load(new JsonTextReader(reader));
+                    // The client sends nothing more until it has the reply: read only until the
+                    // bytes received so far hold one whole JSON object, however many reads it takes.
+                    var received = new MemoryStream();
+                    var buffer = new byte[4096];
+                    JObject? command = null;
+                    while (command == null)
+                    {
+                        var count = pipe.Read(buffer, 0, buffer.Length);
+                        if (count == 0)
+                            throw new EndOfStreamException("pipe closed before a whole command arrived");
+                        received.Write(buffer, 0, count);
+                        try
+                        {
+                            command = JObject.Parse(Encoding.UTF8.GetString(received.GetBuffer(), 0, (int)received.Length));
+                        }
+                        catch (JsonReaderException)
+                        {
+                            // not all of it yet
+                        }
+                    }
                     var reply = JsonConvert.SerializeObject(Execute(command));
                     Console.WriteLine($"service: {command["action"]} -> {reply}");
                     pipe.Write(Encoding.UTF8.GetBytes(reply));

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Threading.Tasks;
 using TELDALIO.Client.Services;
 using TELDALIO.Stubs;
@@ -9,13 +10,8 @@ namespace TELDALIO.Client.Tests
     /// <summary>VpnClient against the service stand-in on the pipe.</summary>
     public class VpnClientTests
     {
-        private const string Config = @"{
-  ""outbounds"": [
-    { ""type"": ""vless"", ""tag"": ""proxy"", ""server"": ""127.0.0.1"", ""server_port"": 10102 },
-    { ""type"": ""direct"", ""tag"": ""direct"" }
-  ],
-  ""route"": { ""final"": ""proxy"", ""padding"": """ + "PADDING" + @""" }
-}";
+        /// <summary>The config that MainWindow.GenerateSingboxConfig builds for node 102 in global mode.</summary>
+        private static readonly string Config = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "singbox-config.json"));
 
         private static async Task WithService(Func<VpnClient, Task> calls)
         {
@@ -23,7 +19,8 @@ namespace TELDALIO.Client.Tests
             service.Start();
             try
             {
-                await calls(new VpnClient());
+                // VpnClient has no read timeout: a service that never answers fails here.
+                await calls(new VpnClient()).WaitAsync(TimeSpan.FromSeconds(10));
             }
             finally
             {
@@ -34,8 +31,7 @@ namespace TELDALIO.Client.Tests
         [Fact]
         public Task ConnectStatusDisconnect() => WithService(async client =>
         {
-            // A config of several kilobytes, as the client's own, arrives in pieces.
-            var connect = await client.ConnectAsync(Config.Replace("PADDING", new string('x', 8000)));
+            var connect = await client.ConnectAsync(Config);
             Assert.True(connect.Success, connect.Message);
             Assert.True(connect.IsConnected);
             Assert.True((await client.GetStatusAsync()).IsConnected);
@@ -49,7 +45,7 @@ namespace TELDALIO.Client.Tests
         [Fact]
         public Task ConfigWithoutProxyServerFailsValidation() => WithService(async client =>
         {
-            var result = await client.ConnectAsync(Config.Replace("\"server\": \"127.0.0.1\", ", ""));
+            var result = await client.ConnectAsync(Config.Replace("\"server\": \"127.0.0.1\",", ""));
             Assert.False(result.Success);
             Assert.StartsWith("配置验证失败", result.Message);
 
