@@ -62,13 +62,16 @@ namespace TELDALIO.Client.Tests
         }
 
         [Fact]
-        public async Task OlderVersionIsToldToUpdate()
+        public async Task OnlyAnOlderVersionIsToldToUpdate()
         {
-            var update = await new ApiService().CheckUpdateAsync("1.0.9");
+            var api = new ApiService();
+            var update = await api.CheckUpdateAsync("1.0.0");
 
             Assert.True(update.NeedUpdate);
             Assert.Equal((string?)_data["update"]!["latest_version"], update.LatestVersion);
             Assert.Equal((string?)_data["update"]!["download_url"], update.DownloadUrl);
+            // The client's own version, which the shipped data holds as the latest.
+            Assert.False((await api.CheckUpdateAsync("1.0.9")).NeedUpdate);
         }
 
         [Fact]
