@@ -762,15 +762,15 @@ public partial class MainWindow : Window
             System.Threading.Thread.Sleep(1500);
             return (true, "");
         }
-        catch (InvalidOperationException)
+        catch (InvalidOperationException ex) when (ex.InnerException is not System.ComponentModel.Win32Exception { NativeErrorCode: 5 })
         {
             return (false, "VPN服务未安装。\n\n请重新安装 TELDALIO。");
         }
-        catch (System.ComponentModel.Win32Exception)
+        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception || ex.InnerException is System.ComponentModel.Win32Exception)
         {
             return (false, "VPN服务未运行，且当前权限不足无法启动。\n\n请右键点击 TELDALIO → 以管理员身份运行。");
         }
-        catch (TimeoutException)
+        catch (System.ServiceProcess.TimeoutException)
         {
             return (false, "VPN服务启动超时。\n\n请尝试重启电脑后再连接。");
         }
@@ -948,7 +948,7 @@ public partial class MainWindow : Window
     private void OnTimerTick(object? sender, EventArgs e)
     {
         var duration = DateTime.Now - _connectionStartTime;
-        ConnectionTimeText.Text = duration.ToString(@"hh\:mm\:ss");
+        ConnectionTimeText.Text = $"{(int)duration.TotalHours:00}:{duration.Minutes:00}:{duration.Seconds:00}";
     }
     
     #endregion
