@@ -766,7 +766,7 @@ public partial class MainWindow : Window
         {
             return (false, "VPN服务未安装。\n\n请重新安装 TELDALIO。");
         }
-        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception || ex.InnerException is System.ComponentModel.Win32Exception)
+        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
         {
             return (false, "VPN服务未运行，且当前权限不足无法启动。\n\n请右键点击 TELDALIO → 以管理员身份运行。");
         }
