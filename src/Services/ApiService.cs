@@ -153,7 +153,7 @@ namespace TELDALIO.Client.Services
                 var response = JsonConvert.DeserializeObject<ApiResponse<ConfigResponse>>(json);
                 if (response?.Code == 0 && response.Data != null)
                 {
-                    // nodeCount and bannerCount are computed but never read.
+                    // nodeCount is computed but never read.
                     int nodeCount = 0;
                     if (response.Data.Regions != null)
                     {
@@ -188,7 +188,6 @@ namespace TELDALIO.Client.Services
                 var response = JsonConvert.DeserializeObject<ApiResponse<AdConfigData>>(json);
                 if (response?.Code == 0 && response.Data != null)
                 {
-                    int bannerCount = response.Data.Banners?.Count ?? 0;
                     return response.Data;
                 }
                 return null;
@@ -273,7 +272,7 @@ namespace TELDALIO.Client.Services
 
                 // The response is not inspected. Reporting is fire-and-forget, and every error is
                 // swallowed.
-                var response = await _client.SendAsync(request);
+                await _client.SendAsync(request);
             }
             catch (Exception)
             {

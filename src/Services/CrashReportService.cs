@@ -73,7 +73,7 @@ namespace TELDALIO.Client.Services
 
                 var url = baseUrl + "/api/v1/client/crash-report";
                 var response = await client.PostAsync(url, content);
-                var responseJson = await response.Content.ReadAsStringAsync();
+                await response.Content.ReadAsStringAsync();
             }
             catch (Exception)
             {
