@@ -1005,7 +1005,7 @@ public partial class MainWindow : Window
         }
         
         var dnsConfig = GetDnsConfig(effectiveMode);
-        var uuid = "00000000-0000-0000-0000-000000000000";
+        var uuid = ApiService.HARDCODED_UUID;
         
         // TLS 配置
         var tlsConfig = "";
