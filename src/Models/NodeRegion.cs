@@ -56,7 +56,7 @@ namespace TELDALIO.Client.Models
                 {
                     // Each letter maps to a regional indicator symbol, and the pair of symbols is
                     // shown as a flag. For example, "US" gives U+1F1FA and U+1F1F8.
-                    flag += char.ConvertFromUtf32((letter - 0x41) + 0x1F1E6);
+                    flag += char.ConvertFromUtf32((letter - 'A') + 0x1F1E6);
                 }
                 return flag;
             }
